@@ -1,0 +1,38 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Security
+{
+    public class Sha1
+    {
+        /// <summary>
+        /// Computes the SHA-1 hash of the ASCII bytes of the text as a lowercase hexadecimal string.
+        /// </summary>
+        /// <param name="text">The text.</param>
+        /// <returns>System.String.</returns>
+        public static string GetSha1Hash(string text)
+        {
+            var sha11 = new SHA1CryptoServiceProvider();
+            string sha1 = null;
+            // ASCII turns each non-ASCII character into '?', so texts differing only in those
+            // characters hash alike.
+            var textting = Encoding.ASCII.GetBytes(text);
+            var shaBytes = sha11.ComputeHash(textting);
+            foreach (var b in shaBytes)
+            {
+                var hex = Convert.ToString(b, 16);
+                // Convert.ToString drops leading zeros, so 0x0A gives "a"; padding it to "0a"
+                // keeps every byte at two digits and the result at 40 characters.
+                if (hex.Length == 1)
+                {
+                    hex = string.Format("0{0}", hex);
+                }
+
+                sha1 += hex;
+            }
+
+            return sha1;
+        }
+    }
+}
