@@ -79,7 +79,7 @@ namespace SWManager
         {
             // The UserLevel comparison depends on the numeric order of the enum, where ADMIN and
             // higher count as admin.
-            get { return ConnectedUser != null && ConnectedUser.UserLevel >= UserLevel.ADMIN; }
+            get { return ConnectedUser != null && ConnectedUser.UserLevel >= UserLevel.Admin; }
         }
 
         public ConnectionSettingsViewModel ConnectionSettings
@@ -127,7 +127,7 @@ namespace SWManager
             timer.Elapsed += (sender, args) =>
             {
                 // The Software collection is enumerated off the UI thread.
-                long speed = SoftwareInstallerViewModel.Software.Where(x => x.State == SoftwareState.DOWNLOADING).Sum(x => x.Speed);
+                long speed = SoftwareInstallerViewModel.Software.Where(x => x.State == SoftwareState.Downloading).Sum(x => x.Speed);
                 Helper.Helper.RunOnUiThread(this, () => { DownloadSpeed = speed; }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             };
             timer.Start();

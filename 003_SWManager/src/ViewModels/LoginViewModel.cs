@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Common;
-using Common.Enums;
 using Common.Models;
 using ClientSettings;
 using GalaSoft.MvvmLight.CommandWpf;

@@ -9,6 +9,7 @@ using Common;
 using Common.Models;
 using GalaSoft.MvvmLight.CommandWpf;
 using ClientSettings;
+using Helper;
 
 namespace SWManager.ViewModels
 {

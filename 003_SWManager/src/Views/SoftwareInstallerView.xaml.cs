@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SWManager.Views
+{
+    public partial class SoftwareInstallerView : UserControl
+    {
+        public SoftwareInstallerView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SWManager.Views
+{
+    public partial class UserView : UserControl
+    {
+        public UserView()
+        {
+            InitializeComponent();
+        }
+    }
+}
