@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using ClientSettings;
 using Common.Models;
@@ -13,8 +12,13 @@ using Xunit;
 
 namespace SWManager.Tests
 {
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+
     /// <summary>
-    /// A server stand-in of its own for each test class, on a free localhost port, with the
+    /// One server stand-in for the tests that connect, on a free localhost port, with the
     /// connection settings pointed at it.
     /// </summary>
     public class ServerFixture : IDisposable
@@ -37,20 +41,20 @@ namespace SWManager.Tests
         /// <summary>
         /// Signs in again as the given user, the way the login view does.
         /// </summary>
-        public static UserLevel SignIn(string userName, string password)
+        public static Task<UserLevel> SignIn(string userName, string password)
         {
             Settings.Instance.ConnectionSettingsViewModel.UserName = userName;
             Settings.Instance.ConnectionSettingsViewModel.Password = password;
-            return ServerConnector.Instance.ResetConnection().Result;
+            return ServerConnector.Instance.ResetConnection();
         }
 
         /// <summary>
         /// Waits up to ten seconds for a push to bring the condition about.
         /// </summary>
-        public static void WaitFor(Func<bool> condition)
+        public static async Task WaitFor(Func<bool> condition)
         {
             for (var i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(100);
+                await Task.Delay(100);
             Assert.True(condition());
         }
 

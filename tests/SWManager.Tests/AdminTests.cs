@@ -1,0 +1,85 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Common.Models;
+using Security;
+using SWManager.ViewModels;
+using SWManager.ViewModels.Admin;
+using Xunit;
+
+namespace SWManager.Tests
+{
+    [Collection("Server")]
+    public class AdminTests
+    {
+        [Fact]
+        public async Task CartIsSentAsTheOrderThatTheAdminMarksPaidAndClears()
+        {
+            await ServerFixture.SignIn("user", "user1234");
+            var order = new OrderViewModel();
+            await ServerFixture.WaitFor(() => order.Articles.Count >= 2);
+            order.AddToCartCommand.Execute(order.Articles[0]);
+            order.AddToCartCommand.Execute(order.Articles[1]);
+            await ServerFixture.WaitFor(() => order.Order.Id != 0 && order.Order.Articles.Count == 2);
+            order.RemoveFromCartCommand.Execute(order.Cart[0]);
+            await ServerFixture.WaitFor(() => order.Order.Articles.Count == 1);
+
+            await ServerFixture.SignIn("admin", "admin1234");
+            var admin = new AdminOrderViewModel();
+            await ServerFixture.WaitFor(() => admin.Order.Any(o => o.UserName == "user" && o.Articles.Count == 1));
+            admin.SelectedOrder = admin.Order.First(o => o.UserName == "user");
+            admin.MarkAsPayed.Execute(null);
+            await ServerFixture.WaitFor(() => admin.Order.Any(o => o.UserName == "user" && o.IsPayed));
+            await ServerConnector.Instance.AdminClearOrder();
+            await ServerFixture.WaitFor(() => admin.Order.Count == 0);
+        }
+
+        [Fact]
+        public async Task UsersAreCreatedEditedAndDeletedButNotTheLastAdmin()
+        {
+            await ServerFixture.SignIn("admin", "admin1234");
+            var users = new UserViewModel();
+            await ServerFixture.WaitFor(() => users.User.Any(u => u.UserName == "admin"));
+            var admin = users.User.First(u => u.UserName == "admin");
+            Assert.False(users.DeleteUserCommand.CanExecute(admin));
+
+            await ServerConnector.Instance.AdminCreateUser(new User { UserName = "second", Password = Sha1.GetSha1Hash("second123"), UserLevel = UserLevel.Admin });
+            await ServerFixture.WaitFor(() => users.User.Any(u => u.UserName == "second"));
+            Assert.True(users.DeleteUserCommand.CanExecute(admin));
+
+            var second = users.User.First(u => u.UserName == "second");
+            second.Name = "Zweite";
+            second.Password = null;
+            await ServerConnector.Instance.AdminEditUser(second);
+            await ServerFixture.WaitFor(() => users.User.Any(u => u.Name == "Zweite"));
+            Assert.Equal(UserLevel.Admin, await ServerFixture.SignIn("second", "second123"));
+
+            await ServerFixture.SignIn("admin", "admin1234");
+            Assert.True(await ServerConnector.Instance.AdminDeleteUser(second));
+            await ServerFixture.WaitFor(() => users.User.All(u => u.UserName != "second"));
+        }
+
+        [Fact]
+        public async Task ArticlesReachTheAdminAndTheOrderScreens()
+        {
+            await ServerFixture.SignIn("admin", "admin1234");
+            var articles = new ArticleViewModel();
+            var order = new OrderViewModel();
+            var article = await ServerConnector.Instance.AdminCreateArticle(new Article { ArticleNo = "2001", Name = "Kabel" });
+            await ServerFixture.WaitFor(() => articles.Article.Any(a => a.Name == "Kabel") && order.Articles.Any(a => a.Name == "Kabel"));
+
+            article.Name = "Langes Kabel";
+            await ServerConnector.Instance.AdminEditArticle(article);
+            await ServerFixture.WaitFor(() => articles.Article.Any(a => a.Name == "Langes Kabel") && order.Articles.Any(a => a.Name == "Langes Kabel"));
+            Assert.DoesNotContain(order.Articles, a => a.Name == "Kabel");
+        }
+
+        [Fact]
+        public async Task ReloadingTheSoftwareBringsConsoleLines()
+        {
+            await ServerFixture.SignIn("admin", "admin1234");
+            var console = new ServerConsoleViewModel();
+            console.SyncSoftwareCommand.Execute(null);
+            await ServerFixture.WaitFor(() => console.ConsoleContent.ConsoleOutput.Contains("admin: adminHub.ReloadSoftware"));
+        }
+    }
+}
