@@ -81,6 +81,7 @@ namespace SevenZip
             {
                 try
                 {
+                    Directory.CreateDirectory(directory);
                     using (var archive = ArchiveFactory.Open(_ArchiveFile))
                     {
                         var entries = archive.Entries.Where(e => !e.IsDirectory).ToArray();

@@ -17,18 +17,24 @@ namespace SWManager.Tests
             await ServerFixture.SignIn("user", "user1234");
             var order = new OrderViewModel();
             await ServerFixture.WaitFor(() => order.Articles.Count >= 2);
+            // Each change is sent once the reply to the one before has replaced the order.
+            var sent = order.Order;
             order.AddToCartCommand.Execute(order.Articles[0]);
+            await ServerFixture.WaitFor(() => order.Order != sent && order.Order.Id != 0);
+            sent = order.Order;
             order.AddToCartCommand.Execute(order.Articles[1]);
-            await ServerFixture.WaitFor(() => order.Order.Id != 0 && order.Order.Articles.Count == 2);
+            await ServerFixture.WaitFor(() => order.Order != sent && order.Order.Articles.Count == 2);
+            sent = order.Order;
             order.RemoveFromCartCommand.Execute(order.Cart[0]);
-            await ServerFixture.WaitFor(() => order.Order.Articles.Count == 1);
+            await ServerFixture.WaitFor(() => order.Order != sent && order.Order.Articles.Count == 1);
 
             await ServerFixture.SignIn("admin", "admin1234");
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.Order.Any(o => o.UserName == "user" && o.Articles.Count == 1));
             var admin = new AdminOrderViewModel();
-            await ServerFixture.WaitFor(() => admin.Order.Any(o => o.UserName == "user" && o.Articles.Count == 1));
-            admin.SelectedOrder = admin.Order.First(o => o.UserName == "user");
+            Assert.Contains(admin.Order, o => o.UserName == "user");
+            var selected = admin.SelectedOrder = admin.Order.First(o => o.UserName == "user");
             admin.MarkAsPayed.Execute(null);
-            await ServerFixture.WaitFor(() => admin.Order.Any(o => o.UserName == "user" && o.IsPayed));
+            await ServerFixture.WaitFor(() => admin.Order.Any(o => o != selected && o.UserName == "user" && o.IsPayed));
             await ServerConnector.Instance.AdminClearOrder();
             await ServerFixture.WaitFor(() => admin.Order.Count == 0);
         }
