@@ -72,26 +72,19 @@ namespace SWManagerServer
             var response = context.Response;
             try
             {
-                var path = context.Request.Url.AbsolutePath;
-                string reply;
+                var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+                var file = path.StartsWith("/software/") ? Path.Combine(_SoftwareDirectory, path.Substring("/software/".Length)) : null;
+                byte[] body = null;
                 if (path == "/Account/Login")
-                    reply = Login(context);
+                    body = Text(Login(context));
                 else if (path.StartsWith("/signalr/"))
-                    reply = SignalR(context.Request, path.Substring("/signalr/".Length));
-                else if (path.StartsWith("/software/") && File.Exists(Path.Combine(_SoftwareDirectory, path.Substring("/software/".Length))))
-                {
-                    var file = File.ReadAllBytes(Path.Combine(_SoftwareDirectory, path.Substring("/software/".Length)));
-                    response.ContentLength64 = file.Length;
-                    response.OutputStream.Write(file, 0, file.Length);
-                    response.Close();
-                    return;
-                }
-                else
-                    reply = null;
+                    body = Text(SignalR(context.Request, path.Substring("/signalr/".Length)));
+                else if (File.Exists(file))
+                    body = File.ReadAllBytes(file);
 
-                if (reply == null)
+                if (body == null)
                     response.StatusCode = 404;
-                var body = Encoding.UTF8.GetBytes(reply ?? string.Empty);
+                body = body ?? new byte[0];
                 response.ContentLength64 = body.Length;
                 response.OutputStream.Write(body, 0, body.Length);
                 response.Close();
@@ -101,6 +94,11 @@ namespace SWManagerServer
                 Console.WriteLine(exception);
                 response.Abort();
             }
+        }
+
+        private static byte[] Text(string reply)
+        {
+            return reply == null ? null : Encoding.UTF8.GetBytes(reply);
         }
 
         /// <summary>
