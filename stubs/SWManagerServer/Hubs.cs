@@ -88,7 +88,7 @@ namespace SWManagerServer
         {
             lock (this)
             {
-                var user = _Data.Users.FirstOrDefault(u => u.Id == caller.UserId);
+                var user = UserOf(caller);
                 var level = user?.UserLevel ?? UserLevel.None;
                 var needed = hub == AdminHub ? UserLevel.Admin : hub == UserHub ? UserLevel.User : UserLevel.None;
                 if (level < needed)
@@ -157,7 +157,7 @@ namespace SWManagerServer
                 return RegisterResult.UserNameExists;
             _Data.Users.Add(new User
             {
-                Id = _Data.Users.Select(u => u.Id).DefaultIfEmpty().Max() + 1,
+                Id = NextId(_Data.Users.Select(u => u.Id)),
                 UserName = userName,
                 Password = Sha1.GetSha1Hash(password),
                 UserLevel = UserLevel.NeedsToBeVerified,
@@ -191,7 +191,7 @@ namespace SWManagerServer
             var stored = _Orders.FirstOrDefault(o => o.UserName == user.UserName);
             if (stored == null)
             {
-                stored = new Order { Id = _Orders.Select(o => o.Id).DefaultIfEmpty().Max() + 1, UserName = user.UserName };
+                stored = new Order { Id = NextId(_Orders.Select(o => o.Id)), UserName = user.UserName };
                 _Orders.Add(stored);
             }
             stored.Articles = order.Articles ?? new List<Article>();
@@ -207,7 +207,7 @@ namespace SWManagerServer
             var stored = _Data.Users.FirstOrDefault(u => u.Id == user.Id && user.Id != 0);
             if (stored == null)
             {
-                user.Id = _Data.Users.Select(u => u.Id).DefaultIfEmpty().Max() + 1;
+                user.Id = NextId(_Data.Users.Select(u => u.Id));
                 _Data.Users.Add(user);
             }
             else
@@ -225,7 +225,7 @@ namespace SWManagerServer
             var stored = _Data.Articles.FirstOrDefault(a => a.Id == article.Id && article.Id != 0);
             if (stored == null)
             {
-                article.Id = _Data.Articles.Select(a => a.Id).DefaultIfEmpty().Max() + 1;
+                article.Id = NextId(_Data.Articles.Select(a => a.Id));
                 _Data.Articles.Add(article);
             }
             else
@@ -273,6 +273,16 @@ namespace SWManagerServer
             }
         }
 
+        private static int NextId(IEnumerable<int> ids)
+        {
+            return ids.DefaultIfEmpty().Max() + 1;
+        }
+
+        private User UserOf(Connection connection)
+        {
+            return _Data.Users.FirstOrDefault(u => u.Id == connection.UserId);
+        }
+
         private void WriteLine(string line)
         {
             Console.WriteLine(line);
@@ -281,7 +291,7 @@ namespace SWManagerServer
 
         private IEnumerable<Connection> WithLevel(UserLevel level)
         {
-            return _Server.Connections.Where(c => (_Data.Users.FirstOrDefault(u => u.Id == c.UserId)?.UserLevel ?? UserLevel.None) >= level);
+            return _Server.Connections.Where(c => (UserOf(c)?.UserLevel ?? UserLevel.None) >= level);
         }
 
         private void ToAdmins(string method, params object[] args)
@@ -298,7 +308,7 @@ namespace SWManagerServer
 
         private void ToUser(string userName, string method, params object[] args)
         {
-            foreach (var connection in _Server.Connections.Where(c => _Data.Users.Any(u => u.Id == c.UserId && u.UserName == userName)))
+            foreach (var connection in _Server.Connections.Where(c => UserOf(c)?.UserName == userName))
                 connection.Push(UserHub, method, args);
         }
     }
