@@ -90,8 +90,8 @@ namespace SWManagerServer
             {
                 var user = UserOf(caller);
                 var level = user?.UserLevel ?? UserLevel.None;
-                var needed = hub == AdminHub ? UserLevel.Admin : hub == UserHub ? UserLevel.User : UserLevel.None;
-                if (level < needed)
+                var needed = hub == AdminHub ? UserLevel.Admin : UserLevel.User;
+                if (hub != CommonHub && level < needed)
                     throw new InvalidOperationException(hub + "." + method + " needs the level " + needed + ".");
                 WriteLine((user?.UserName ?? "-") + ": " + hub + "." + method);
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using SharpCompress.Archives;
 using SharpCompress.Common;
+using SharpCompress.Crypto;
 
 namespace SevenZip
 {
@@ -50,7 +51,8 @@ namespace SevenZip
         public event EventHandler<EventArgs> ExtractionFinished;
 
         /// <summary>
-        /// Reads every entry of the archive; false when the archive cannot be read.
+        /// Reads every entry of the archive; false when the archive cannot be read or an entry's
+        /// data does not give the CRC that the archive holds for it (0 where it holds none).
         /// </summary>
         public bool Check()
         {
@@ -60,7 +62,10 @@ namespace SevenZip
                 {
                     foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
                     {
-                        entry.WriteTo(Stream.Null);
+                        var crc = new Crc32Stream(Stream.Null);
+                        entry.WriteTo(crc);
+                        if (entry.Crc != 0 && entry.Crc != crc.Crc)
+                            return false;
                     }
                 }
                 return true;

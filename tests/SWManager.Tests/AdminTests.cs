@@ -65,7 +65,7 @@ namespace SWManager.Tests
         }
 
         [Fact]
-        public async Task ArticlesReachTheAdminAndTheOrderScreens()
+        public async Task ArticlesReachAndLeaveTheAdminAndTheOrderScreens()
         {
             await ServerFixture.SignIn("admin", "admin1234");
             var articles = new ArticleViewModel();
@@ -77,6 +77,9 @@ namespace SWManager.Tests
             await ServerConnector.Instance.AdminEditArticle(article);
             await ServerFixture.WaitFor(() => articles.Article.Any(a => a.Name == "Langes Kabel") && order.Articles.Any(a => a.Name == "Langes Kabel"));
             Assert.DoesNotContain(order.Articles, a => a.Name == "Kabel");
+
+            Assert.True(await ServerConnector.Instance.AdminDeleteArticle(articles.Article.First(a => a.Name == "Langes Kabel")));
+            await ServerFixture.WaitFor(() => articles.Article.All(a => a.Name != "Langes Kabel") && order.Articles.All(a => a.Name != "Langes Kabel"));
         }
 
         [Fact]

@@ -27,9 +27,10 @@ namespace SWManager.Tests
             Assert.Equal(UserLevel.None, await ServerFixture.SignIn("admin", "wrong"));
             Assert.Null(ServerConnector.Instance.ConnectedUser);
 
-            Assert.Equal(UserLevel.NeedsToBeVerified, await ServerFixture.SignIn("verify", "verify1234"));
             Assert.Equal(UserLevel.User, await ServerFixture.SignIn("user", "user1234"));
             await ServerFixture.WaitFor(() => ServerConnector.Instance.ConnectedUser?.UserName == "user");
+            Assert.Equal(UserLevel.NeedsToBeVerified, await ServerFixture.SignIn("verify", "verify1234"));
+            Assert.Null(ServerConnector.Instance.ConnectedUser);
         }
 
         [Fact]

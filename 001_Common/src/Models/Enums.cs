@@ -2,11 +2,12 @@ namespace Common.Models
 {
     /// <summary>
     /// Ordered: the code compares levels, and each level grants what the lower ones do.
+    /// None stays the default; a sign-in at None or below is no login.
     /// </summary>
     public enum UserLevel
     {
+        NeedsToBeVerified = -1,
         None,
-        NeedsToBeVerified,
         AlmostUser,
         User,
         Admin

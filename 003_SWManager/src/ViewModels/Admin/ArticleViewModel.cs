@@ -180,9 +180,13 @@ namespace SWManager.ViewModels.Admin
             return true;
         }
 
-        private void ExecuteDeleteArticleCommand(Article article)
+        private async void ExecuteDeleteArticleCommand(Article article)
         {
-            MessageBox.Show("Nicht implementiert");
+            var success = await ServerConnector.Instance.AdminDeleteArticle(article);
+            if (!success)
+            {
+                MessageBox.Show($"Der Artikel {article.Name} konnte nicht gelöscht werden.");
+            }
         }
     }
 }
