@@ -7,7 +7,7 @@ namespace Security
     public class Sha1
     {
         /// <summary>
-        /// Computes the SHA-1 hash of the ASCII bytes of the text as a lowercase hexadecimal string.
+        /// Computes the SHA-1 hash of the UTF-8 bytes of the text as a lowercase hexadecimal string.
         /// </summary>
         /// <param name="text">The text.</param>
         /// <returns>System.String.</returns>
@@ -15,10 +15,9 @@ namespace Security
         {
             var sha11 = new SHA1CryptoServiceProvider();
             string sha1 = null;
-            // ASCII turns each non-ASCII character into '?', so texts differing only in those
-            // characters hash alike.
-            var textting = Encoding.ASCII.GetBytes(text);
+            var textting = Encoding.UTF8.GetBytes(text);
             var shaBytes = sha11.ComputeHash(textting);
+            sha11.Dispose();
             foreach (var b in shaBytes)
             {
                 var hex = Convert.ToString(b, 16);

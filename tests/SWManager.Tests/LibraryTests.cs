@@ -34,6 +34,7 @@ namespace SWManager.Tests
         {
             Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d", Sha1.GetSha1Hash("abc"));
             Assert.Equal("da39a3ee5e6b4b0d3255bfef95601890afd80709", Sha1.GetSha1Hash(""));
+            Assert.NotEqual(Sha1.GetSha1Hash("passwört"), Sha1.GetSha1Hash("passwärt"));
         }
 
         [Fact]
