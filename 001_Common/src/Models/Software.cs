@@ -403,13 +403,12 @@ namespace Common.Models
 					try
 					{
 						State = SoftwareState.Downloading;
-						string dir = InstalledDirectory;
-						if ( string.IsNullOrEmpty( dir ) )
+						string directory = InstalledDirectory;
+						if ( string.IsNullOrEmpty( directory ) )
 						{
-							dir = Settings.Instance.SoftwareSettingsViewModel.SoftwareInstallDirectory;
+							directory = Path.Combine( Settings.Instance.SoftwareSettingsViewModel.SoftwareInstallDirectory, Name );
 						}
 
-						string directory = Path.Combine( dir, Name );
 						file = Path.Combine( directory, Path.GetFileName( Source ) );
 						if ( !Directory.Exists( directory ) )
 						{
@@ -605,6 +604,13 @@ namespace Common.Models
 						NotifyInstallCountChanged();
 						return InstallResult.Cancelled;
 					}
+					catch ( Exception e )
+					{
+						Console.WriteLine( e );
+						Interlocked.Decrement( ref _InstallCount );
+						NotifyInstallCountChanged();
+						return InstallResult.Error;
+					}
 					finally
 					{
 						State = SoftwareState.RemoveSetupFiles;
@@ -626,9 +632,9 @@ namespace Common.Models
 				{
 					case InstallResult.Ok:
 						InstalledVersion = Version;
-						InstalledDirectory = Path.Combine( string.IsNullOrEmpty( InstalledDirectory )
-							? Settings.Instance.SoftwareSettingsViewModel.SoftwareInstallDirectory
-							: InstalledDirectory, Name );
+						InstalledDirectory = string.IsNullOrEmpty( InstalledDirectory )
+							? Path.Combine( Settings.Instance.SoftwareSettingsViewModel.SoftwareInstallDirectory, Name )
+							: InstalledDirectory;
 						State = SoftwareState.Installed;
 						Interlocked.Decrement( ref _InstallCount );
 						NotifyInstallCountChanged();
