@@ -121,14 +121,13 @@ namespace SWManager
                 OnFeatureChanged;
 
             // This runs every 500 ms on a thread-pool thread. The sum of Speed over DOWNLOADING
-            // entries is read there and pushed to the UI thread at ApplicationIdle priority. For
-            // example, two downloads at 300 and 200 give a DownloadSpeed of 500.
+            // entries is taken on the UI thread at ApplicationIdle priority, where the Software
+            // collection changes. For example, two downloads at 300 and 200 give a DownloadSpeed
+            // of 500.
             var timer = new Timer(500);
             timer.Elapsed += (sender, args) =>
             {
-                // The Software collection is enumerated off the UI thread.
-                long speed = SoftwareInstallerViewModel.Software.Where(x => x.State == SoftwareState.Downloading).Sum(x => x.Speed);
-                Helper.Helper.RunOnUiThread(this, () => { DownloadSpeed = speed; }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                Helper.Helper.RunOnUiThread(this, () => { DownloadSpeed = SoftwareInstallerViewModel.Software.Where(x => x.State == SoftwareState.Downloading).Sum(x => x.Speed); }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             };
             timer.Start();
         }
@@ -250,9 +249,7 @@ namespace SWManager
             }
             else
             {
-                // After a login the software view is shown even when the software feature is
-                // disabled, because GetDefaultView is not consulted here.
-                CurrentView = SoftwareInstallerViewModel;
+                CurrentView = GetDefaultView();
             }
         }
 

@@ -101,12 +101,11 @@ namespace SWManager
 		{
 			if (_HubConnection != null)
 			{
-				if (_HubConnection.State == ConnectionState.Connected)
-				{
-					_HubConnection.Stop();
-					_HubConnection.Dispose();
-				}
+				_HubConnection.Stop();
+				_HubConnection.Dispose();
 				_HubConnection = null;
+				_UserHubProxy = null;
+				_AdminHubProxy = null;
 			}
 			return await Init();
 		}
@@ -162,10 +161,14 @@ namespace SWManager
 				try
 				{
 					// A null result counts as None. AlmostUser returns before any hub connection
-					// is created, so _HubConnection stays null after a reset.
+					// is created, so _HubConnection stays null after a reset and the state stays
+					// disconnected for the periodic reset.
 					userLevel = await InitConnection(serverUrl, cookieContainer) ?? UserLevel.None;
 					if (userLevel == UserLevel.AlmostUser)
+					{
+						ConnectionState = ConnectionState.Disconnected;
 						return userLevel;
+					}
 				}
 				catch (Exception exception)
 				{
@@ -244,6 +247,7 @@ namespace SWManager
 			catch (Exception exception)
 			{
 				Console.WriteLine(exception);
+				userLevel = UserLevel.None;
 			}
 
 			return userLevel;
@@ -578,7 +582,7 @@ namespace SWManager
 				}
 			});
 			
-			hubProxy.On<Software>("OnAdded", software =>
+			hubProxy.On<Software>("OnSoftwareAdded", software =>
 			{
 				if (software != null)
 				{
@@ -596,7 +600,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Software>("OnRemoved", software =>
+			hubProxy.On<Software>("OnSoftwareRemoved", software =>
 			{
 				if (software != null)
 				{
@@ -619,7 +623,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Software, Software>("OnEdited", (oldSoftware, newSoftware) =>
+			hubProxy.On<Software, Software>("OnSoftwareEdited", (oldSoftware, newSoftware) =>
 			{
 				var handler = OnSoftwareEdited;
 				if (handler != null)
@@ -690,7 +694,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Article, Article>("OnEdited", (oldArticle, newArticle) =>
+			hubProxy.On<Article, Article>("OnArticleEdited", (oldArticle, newArticle) =>
 			{
 				var handler = OnArticleEdited;
 				if (handler != null)
@@ -711,7 +715,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Article>("OnAdded", article =>
+			hubProxy.On<Article>("OnArticleAdded", article =>
 			{
 				if (article != null)
 				{
@@ -729,7 +733,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Article>("OnRemoved", article =>
+			hubProxy.On<Article>("OnArticleRemoved", article =>
 			{
 				if (article != null)
 				{
@@ -813,7 +817,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Order>("OnRemoved", removedOrder =>
+			hubProxy.On<Order>("OnOrderRemoved", removedOrder =>
 			{
 				var handler = OnRemoveUserOrder;
 
@@ -821,12 +825,11 @@ namespace SWManager
 				{
 					Helper.Helper.RunOnUiThread(this, () => handler(this, new RemoveEventArgs<Order> { Item = removedOrder }), DispatcherPriority.ApplicationIdle);
 				}
-				lock (_OrderLock)
+				lock (_UserOrderLock)
 				{
-					var item = Order.FirstOrDefault(x => x.Id.Equals(removedOrder.Id));
-					if (item != null)
+					if (UserOrder != null && UserOrder.Id == removedOrder.Id)
 					{
-						Order.Remove(item);
+						UserOrder = null;
 					}
 				}
 			});
@@ -878,7 +881,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Order>("OnAdded", order =>
+			hubProxy.On<Order>("OnOrderAdded", order =>
 			{
 				if (order != null)
 				{
@@ -896,7 +899,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Order, Order>("OnEdited", (oldOrder, newOrder) =>
+			hubProxy.On<Order, Order>("OnOrderEdited", (oldOrder, newOrder) =>
 			{
 				var handler = OnOrderEdited;
 				if (handler != null)
@@ -915,7 +918,7 @@ namespace SWManager
 				}
 			});
 
-			hubProxy.On<Order>("OnRemoved", removedOrder =>
+			hubProxy.On<Order>("OnOrderRemoved", removedOrder =>
 			{
 				var handler = OnOrderRemoved;
 

@@ -27,6 +27,10 @@ namespace SWManager.Tests
             sent = order.Order;
             order.RemoveFromCartCommand.Execute(order.Cart[0]);
             await ServerFixture.WaitFor(() => order.Order != sent && order.Order.Articles.Count == 1);
+            await ServerFixture.SignIn("user", "user1234");
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.UserOrder?.Articles.Count == 1);
+            ServerFixture.Push("userHub", "OnOrderRemoved", ServerConnector.Instance.UserOrder);
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.UserOrder == null && order.Cart.Count == 0);
 
             await ServerFixture.SignIn("admin", "admin1234");
             await ServerFixture.WaitFor(() => ServerConnector.Instance.Order.Any(o => o.UserName == "user" && o.Articles.Count == 1));
@@ -37,6 +41,8 @@ namespace SWManager.Tests
             await ServerFixture.WaitFor(() => admin.Order.Any(o => o != selected && o.UserName == "user" && o.IsPayed));
             await ServerConnector.Instance.AdminClearOrder();
             await ServerFixture.WaitFor(() => admin.Order.Count == 0);
+            await ServerFixture.SignIn("admin", "wrong");
+            Assert.False(admin.ClearOrders.CanExecute(null));
         }
 
         [Fact]
@@ -47,21 +53,28 @@ namespace SWManager.Tests
             await ServerFixture.WaitFor(() => users.User.Any(u => u.UserName == "admin"));
             var admin = users.User.First(u => u.UserName == "admin");
             Assert.False(users.DeleteUserCommand.CanExecute(admin));
+            ServerFixture.Push("adminHub", "OnAdded", new User { Id = 99, UserName = "pushed" });
+            await ServerFixture.WaitFor(() => users.User.Any(u => u.UserName == "pushed"));
+            Assert.DoesNotContain(ServerConnector.Instance.Order, o => o.UserName == "pushed");
 
             await ServerConnector.Instance.AdminCreateUser(new User { UserName = "second", Password = Sha1.GetSha1Hash("second123"), UserLevel = UserLevel.Admin });
             await ServerFixture.WaitFor(() => users.User.Any(u => u.UserName == "second"));
             Assert.True(users.DeleteUserCommand.CanExecute(admin));
 
             var second = users.User.First(u => u.UserName == "second");
-            second.Name = "Zweite";
-            second.Password = null;
-            await ServerConnector.Instance.AdminEditUser(second);
+            users.EditUserCommand.Execute(second);
+            users.EditUser.Name = "Zweite";
+            users.EditUser.Password = null;
+            Assert.NotEqual("Zweite", second.Name);
+            await ServerConnector.Instance.AdminEditUser(users.EditUser);
             await ServerFixture.WaitFor(() => users.User.Any(u => u.Name == "Zweite"));
             Assert.Equal(UserLevel.Admin, await ServerFixture.SignIn("second", "second123"));
 
             await ServerFixture.SignIn("admin", "admin1234");
             Assert.True(await ServerConnector.Instance.AdminDeleteUser(second));
             await ServerFixture.WaitFor(() => users.User.All(u => u.UserName != "second"));
+            await ServerFixture.SignIn("admin", "wrong");
+            Assert.False(users.DeleteUserCommand.CanExecute(null));
         }
 
         [Fact]
@@ -70,11 +83,13 @@ namespace SWManager.Tests
             await ServerFixture.SignIn("admin", "admin1234");
             var articles = new ArticleViewModel();
             var order = new OrderViewModel();
-            var article = await ServerConnector.Instance.AdminCreateArticle(new Article { ArticleNo = "2001", Name = "Kabel" });
+            await ServerConnector.Instance.AdminCreateArticle(new Article { ArticleNo = "2001", Name = "Kabel" });
             await ServerFixture.WaitFor(() => articles.Article.Any(a => a.Name == "Kabel") && order.Articles.Any(a => a.Name == "Kabel"));
 
-            article.Name = "Langes Kabel";
-            await ServerConnector.Instance.AdminEditArticle(article);
+            articles.EditArticleCommand.Execute(articles.Article.First(a => a.Name == "Kabel"));
+            articles.EditArticle.Name = "Langes Kabel";
+            Assert.Contains(articles.Article, a => a.Name == "Kabel");
+            await ServerConnector.Instance.AdminEditArticle(articles.EditArticle);
             await ServerFixture.WaitFor(() => articles.Article.Any(a => a.Name == "Langes Kabel") && order.Articles.Any(a => a.Name == "Langes Kabel"));
             Assert.DoesNotContain(order.Articles, a => a.Name == "Kabel");
 

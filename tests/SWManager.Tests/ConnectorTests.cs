@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientSettings;
 using Common.Models;
+using Microsoft.AspNet.SignalR.Client;
+using Security;
 using Xunit;
 
 namespace SWManager.Tests
@@ -41,11 +44,21 @@ namespace SWManager.Tests
             Settings.Instance.ConnectionSettingsViewModel.Password = "admin1234";
             Settings.Instance.ConnectionSettingsViewModel.ReconnectCommand.Execute(null);
             await ServerFixture.WaitFor(() => ServerConnector.Instance.ConnectedUser?.UserName == "admin");
+
+            // A level with no hub leaves the state disconnected, so the 5 s reconnect keeps trying.
+            await ServerConnector.Instance.AdminCreateUser(new User { UserName = "almost", Password = Sha1.GetSha1Hash("almost123"), UserLevel = UserLevel.AlmostUser });
+            Assert.Equal(UserLevel.AlmostUser, await ServerFixture.SignIn("almost", "almost123"));
+            var tries = 0;
+            ProgressChangedEventHandler counter = (sender, args) => tries += (string)args.UserState == "Initialisieren..." ? 1 : 0;
+            ServerConnector.Instance.OnStartUpProgressChanged += counter;
+            await ServerFixture.WaitFor(() => tries > 0);
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.ConnectionState == ConnectionState.Disconnected);
+            ServerConnector.Instance.OnStartUpProgressChanged -= counter;
+            await ServerFixture.SignIn("user", "user1234");
         }
 
         /// <summary>
-        /// The stored credentials follow the OnEdited push, whose Software handler runs first and
-        /// cannot load under Mono: here the new name is checked by signing in with it.
+        /// The stored credentials follow the OnEdited push, so the next reset signs in with the new name.
         /// </summary>
         [Fact]
         public async Task ProfileEditRenamesTheUser()
@@ -56,11 +69,14 @@ namespace SWManager.Tests
             user.UserName = "renamed";
 
             Assert.Equal("renamed", (await ServerConnector.Instance.EditUser(user)).UserName);
-            Assert.Equal(UserLevel.User, await ServerFixture.SignIn("renamed", "user1234"));
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.ConnectedUser?.UserName == "renamed");
+            Assert.Equal("renamed", Settings.Instance.ConnectionSettingsViewModel.UserName);
+            Assert.Equal(UserLevel.User, await ServerConnector.Instance.ResetConnection());
             Assert.Equal(UserLevel.None, await ServerFixture.SignIn("user", "user1234"));
             await ServerFixture.SignIn("renamed", "user1234");
             user.UserName = "user";
             await ServerConnector.Instance.EditUser(user);
+            await ServerFixture.WaitFor(() => ServerConnector.Instance.ConnectedUser?.UserName == "user");
         }
     }
 }

@@ -23,7 +23,7 @@ namespace SWManager.Tests
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        private readonly SWManagerServer.Server _Server;
+        private static SWManagerServer.Server _Server;
 
         public ServerFixture()
         {
@@ -46,6 +46,15 @@ namespace SWManager.Tests
             Settings.Instance.ConnectionSettingsViewModel.UserName = userName;
             Settings.Instance.ConnectionSettingsViewModel.Password = password;
             return ServerConnector.Instance.ResetConnection();
+        }
+
+        /// <summary>
+        /// Pushes a hub call to every connection, as the server does after a change.
+        /// </summary>
+        public static void Push(string hub, string method, params object[] args)
+        {
+            foreach (var connection in _Server.Connections)
+                connection.Push(hub, method, args);
         }
 
         /// <summary>

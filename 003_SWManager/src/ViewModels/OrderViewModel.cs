@@ -83,8 +83,7 @@ namespace SWManager.ViewModels
         }
 
         /// <summary>
-        /// Any add or remove resends the whole cart as the order; failures are swallowed, leaving
-        /// the local order unchanged.
+        /// Any add or remove resends the whole cart as the order; a failure is shown in a message.
         /// </summary>
         private async void CartOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
         {
@@ -98,6 +97,8 @@ namespace SWManager.ViewModels
             }
             catch (Exception)
             {
+                Helper.Helper.RunOnUiThread(this, () => MessageBox.Show("Die Bestellung konnte nicht gesendet werden."),
+                    System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -112,8 +113,8 @@ namespace SWManager.ViewModels
 
         private void OnRemoveUserOrder(object sender, RemoveEventArgs<Order> e)
         {
-            // Throws if Order or the removed item is null.
-            if (Order.Id == e.Item.Id)
+            // An edit without a new order has already emptied the cart and left Order null.
+            if (Order != null && Order.Id == e.Item.Id)
             {
                 Order = new Order();
                 Cart = new ObservableCollection<Article>();

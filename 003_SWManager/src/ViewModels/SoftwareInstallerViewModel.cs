@@ -211,6 +211,7 @@ namespace SWManager.ViewModels
                     InstallDirectory = folderDialog.SelectedPath;
                 }
             }
+            folderDialog.Dispose();
         }
 
         #endregion

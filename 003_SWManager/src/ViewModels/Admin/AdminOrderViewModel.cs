@@ -31,7 +31,7 @@ namespace SWManager.ViewModels.Admin
             {
                 if (args.ConnectedUser == null || args.ConnectedUser.UserLevel < UserLevel.Admin)
                 {
-                    Order = null;
+                    Order = new ObservableCollection<Order>();
                 }
             };
         }

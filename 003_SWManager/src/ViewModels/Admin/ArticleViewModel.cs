@@ -29,7 +29,7 @@ namespace SWManager.ViewModels.Admin
             {
                 if (args.ConnectedUser == null || args.ConnectedUser.UserLevel < UserLevel.Admin)
                 {
-                    Article = null;
+                    Article = new ObservableCollection<Article>();
                 }
             };
         }
@@ -134,7 +134,7 @@ namespace SWManager.ViewModels.Admin
             }
             else
             {
-                EditArticle = article;
+                EditArticle = new Article { Id = article.Id, ArticleNo = article.ArticleNo, Name = article.Name };
             }
             ShowEditDialog = true;
         }

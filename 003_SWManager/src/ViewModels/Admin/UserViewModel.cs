@@ -28,7 +28,7 @@ namespace SWManager.ViewModels.Admin
 
             ServerConnector.Instance.LoginChanged += (o, args) =>
             {
-                if (args.ConnectedUser == null) User = null;
+                if (args.ConnectedUser == null) User = new ObservableCollection<User>();
             };
         }
 
@@ -135,7 +135,7 @@ namespace SWManager.ViewModels.Admin
             }
             else
             {
-                EditUser = user;
+                EditUser = user.Clone() as User;
             }
             ShowEditDialog = true;
         }
