@@ -124,7 +124,7 @@ namespace SWManager
 		public event EventHandler<SyncEventArgs<User>> OnUserSync;
 		public event EventHandler<AddEventArgs<User>> OnUserAdded;
 		public event EventHandler<EditEventArgs<User>> OnUserEdited;
-		public event EventHandler<RemoveEventArgs<User>> OnUSerRemoved;
+		public event EventHandler<RemoveEventArgs<User>> OnUserRemoved;
 
 		public event EventHandler<SyncEventArgs<Order>> OnSyncUserOrder;
 		public event EventHandler<EditEventArgs<Order>> OnEditUserOrder;
@@ -279,10 +279,10 @@ namespace SWManager
 					"UserName=" + Uri.EscapeDataString(userName ?? string.Empty) +
 					"&Password=" + Uri.EscapeDataString(password ?? string.Empty);
 
-				var httpListenerResponse = await httpClient.PostAsync(loginUrl, new StringContent(requestContent, Encoding.UTF8,
+				var loginResponse = await httpClient.PostAsync(loginUrl, new StringContent(requestContent, Encoding.UTF8,
 					"application/x-www-form-urlencoded"));
 
-				var responseString = await httpListenerResponse.Content.ReadAsStringAsync();
+				var responseString = await loginResponse.Content.ReadAsStringAsync();
 
 				// The response body is parsed as a UserLevel name. If parsing fails, userLevel
 				// keeps default(UserLevel).
@@ -410,7 +410,7 @@ namespace SWManager
 			{
 				if (user != null)
 				{
-					var handler = OnUSerRemoved;
+					var handler = OnUserRemoved;
 					if (handler != null)
 					{
 						Helper.Helper.RunOnUiThread(this, () => handler(this, new RemoveEventArgs<User> { Item = user }), DispatcherPriority.ApplicationIdle);
@@ -483,9 +483,9 @@ namespace SWManager
 			return await _AdminHubProxy.Invoke<bool>("DeleteArticle", article);
 		}
 
-		private void InitCommon(IHubProxy commoHubProxy)
+		private void InitCommon(IHubProxy commonHubProxy)
 		{
-			commoHubProxy.On<Feature, bool>("SetFeature", (feature, isEnabled) =>
+			commonHubProxy.On<Feature, bool>("SetFeature", (feature, isEnabled) =>
 			{
 				// The last value received for a feature wins. The dictionary is updated before the
 				// FeatureChanged handler is queued.
@@ -957,7 +957,6 @@ namespace SWManager
 			if (user == null)
 			{
 				_AdminHubProxy = null;
-				_UserHubProxy = null;
 				_UserHubProxy = null;
 			}
 			var loginHandler = LoginChanged;

@@ -24,7 +24,7 @@ namespace SWManager.ViewModels.Admin
 
             ServerConnector.Instance.OnUserAdded += OnUserAdded;
             ServerConnector.Instance.OnUserEdited += OnUserEdited;
-            ServerConnector.Instance.OnUSerRemoved += OnUserRemoved;
+            ServerConnector.Instance.OnUserRemoved += OnUserRemoved;
 
             ServerConnector.Instance.LoginChanged += (o, args) =>
             {
