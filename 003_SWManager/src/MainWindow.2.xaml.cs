@@ -234,15 +234,15 @@ namespace SWManager
             return SettingsViewModel;
         }
 
-        private void LoginChanged(object arg1, LoginChangedEventArgs arg2)
+        private void LoginChanged(object sender, LoginChangedEventArgs loginChangedEventArgs)
         {
             // A repeated notification for the same user does nothing. This comparison is by
             // reference unless User overrides ==.
-            if (ConnectedUser == arg2.ConnectedUser)
+            if (ConnectedUser == loginChangedEventArgs.ConnectedUser)
             {
                 return;
             }
-            ConnectedUser = arg2.ConnectedUser;
+            ConnectedUser = loginChangedEventArgs.ConnectedUser;
             if (ConnectedUser == null)
             {
                 CurrentView = LoginViewModel;

@@ -337,7 +337,7 @@ namespace Common.Models
 		{
 			get
 			{
-				return _AbortCommand ?? ( _AbortCommand = new RelayCommand<object>( ExecuteAbbortCommand,
+				return _AbortCommand ?? ( _AbortCommand = new RelayCommand<object>( ExecuteAbortCommand,
 					       CanExecuteAbortCommand ) );
 			}
 		}
@@ -749,7 +749,7 @@ namespace Common.Models
 			return State == SoftwareState.Installed;
 		}
 
-		public void ExecuteAbbortCommand( object param )
+		public void ExecuteAbortCommand( object param )
 		{
 			Console.WriteLine( "Abort" );
 			if ( _CancellationTokenSource != null )

@@ -137,7 +137,7 @@ namespace SWManager.ViewModels
             }
         }
 
-        private void OnArticleRemoved(object arg1, RemoveEventArgs<Article> removeEventArgs)
+        private void OnArticleRemoved(object sender, RemoveEventArgs<Article> removeEventArgs)
         {
             if (removeEventArgs.Item != null)
             {
@@ -151,22 +151,22 @@ namespace SWManager.ViewModels
         {
             if (editEventArgs.OldItem != null && editEventArgs.NewItem != null)
             {
-                Article removedItem = Articles.FirstOrDefault(x => x.Id.Equals(editEventArgs.OldItem.Id));
-                if (removedItem != null)
+                Article editedItem = Articles.FirstOrDefault(x => x.Id.Equals(editEventArgs.OldItem.Id));
+                if (editedItem != null)
                 {
                     // Remove then insert at the same index keeps the edited article in its list
                     // position.
-                    int index = Articles.IndexOf(removedItem);
-                    Articles.Remove(removedItem);
+                    int index = Articles.IndexOf(editedItem);
+                    Articles.Remove(editedItem);
                     Articles.Insert(index, editEventArgs.NewItem);
                 }
             }
         }
 
-        private void OnArticleAdded(object arg1, AddEventArgs<Article> arg2)
+        private void OnArticleAdded(object sender, AddEventArgs<Article> addEventArgs)
         {
-            if (arg2.Item != null)
-                Articles.Add(arg2.Item);
+            if (addEventArgs.Item != null)
+                Articles.Add(addEventArgs.Item);
         }
 
         private void OnArticleSync(object sender, SyncEventArgs<Article> e)

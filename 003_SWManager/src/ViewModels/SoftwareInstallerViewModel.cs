@@ -93,11 +93,11 @@ namespace SWManager.ViewModels
             get { return _InstallAllCommand ?? (_InstallAllCommand = new RelayCommand<object>(ExecuteInstallAllCommand, CanExecuteInstallAllCommand)); }
         }
 
-        private ICommand _SelectDirctoryCommand;
+        private ICommand _SelectDirectoryCommand;
 
-        public ICommand SelectDirctoryCommand
+        public ICommand SelectDirectoryCommand
         {
-            get { return _SelectDirctoryCommand ?? (_SelectDirctoryCommand = new RelayCommand<object>(ExecuteSelectDirctoryCommand, CanExecuteSelectDirctoryCommand)); }
+            get { return _SelectDirectoryCommand ?? (_SelectDirectoryCommand = new RelayCommand<object>(ExecuteSelectDirectoryCommand, CanExecuteSelectDirectoryCommand)); }
         }
         #endregion
         #region Events
@@ -194,12 +194,12 @@ namespace SWManager.ViewModels
 
         //Select Directory
 
-        private bool CanExecuteSelectDirctoryCommand(object o)
+        private bool CanExecuteSelectDirectoryCommand(object o)
         {
             return true;
         }
 
-        private void ExecuteSelectDirctoryCommand(object o)
+        private void ExecuteSelectDirectoryCommand(object o)
         {
             FolderBrowserDialog folderDialog = new FolderBrowserDialog();
             // Opens at the current install folder, which may trigger the default being created and

@@ -71,11 +71,11 @@ namespace SWManager.ViewModels.Admin
             }
         }
 
-        private void OnOrderAdded(object arg1, AddEventArgs<Order> arg2)
+        private void OnOrderAdded(object sender, AddEventArgs<Order> addEventArgs)
         {
-            if (arg2.Item != null)
+            if (addEventArgs.Item != null)
             {
-                Order.Add(arg2.Item);
+                Order.Add(addEventArgs.Item);
             }
         }
 
@@ -202,14 +202,14 @@ namespace SWManager.ViewModels.Admin
         }
 
         public ICommand ClearOrders =>
-            _ClearOrders ?? (_ClearOrders = new RelayCommand<object>(ExexcuteClearOrdersCommand, CanExecuteClearOrdersCommand));
+            _ClearOrders ?? (_ClearOrders = new RelayCommand<object>(ExecuteClearOrdersCommand, CanExecuteClearOrdersCommand));
 
         private bool CanExecuteClearOrdersCommand(object o)
         {
             return Order.Any();
         }
 
-        private async void ExexcuteClearOrdersCommand(object o)
+        private async void ExecuteClearOrdersCommand(object o)
         {
             if (MessageBox.Show("Wirklich alle Bestellungen löschen?", "Alle löschen", MessageBoxButton.YesNo,
                     MessageBoxImage.Exclamation, MessageBoxResult.No) == MessageBoxResult.Yes)
@@ -239,10 +239,10 @@ namespace SWManager.ViewModels.Admin
             {
                 var directory = Path.GetDirectoryName(saveFileDialog.FileName);
                 var filename = Path.GetFileNameWithoutExtension(saveFileDialog.FileName);
-                var s = HtmlGenerator.Generate(Order.Where(x => x.IsPayed).SelectMany(x => x.Articles));
-                var iS = HtmlGenerator.Generate(Order.Where(x => x.IsPayed));
-                File.WriteAllText(Path.Combine(directory, $"{filename}.Articles.html"), s);
-                File.WriteAllText(Path.Combine(directory, $"{filename}.Orders.html"), iS);
+                var articlesHtml = HtmlGenerator.Generate(Order.Where(x => x.IsPayed).SelectMany(x => x.Articles));
+                var ordersHtml = HtmlGenerator.Generate(Order.Where(x => x.IsPayed));
+                File.WriteAllText(Path.Combine(directory, $"{filename}.Articles.html"), articlesHtml);
+                File.WriteAllText(Path.Combine(directory, $"{filename}.Orders.html"), ordersHtml);
             }
         }
     }

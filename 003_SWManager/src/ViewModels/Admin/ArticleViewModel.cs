@@ -44,7 +44,7 @@ namespace SWManager.ViewModels.Admin
             }
         }
 
-        private void OnArticleRemoved(object arg1, RemoveEventArgs<Article> removeEventArgs)
+        private void OnArticleRemoved(object sender, RemoveEventArgs<Article> removeEventArgs)
         {
             if (removeEventArgs.Item != null)
             {
@@ -70,11 +70,11 @@ namespace SWManager.ViewModels.Admin
             }
         }
 
-        private void OnArticleAdded(object arg1, AddEventArgs<Article> arg2)
+        private void OnArticleAdded(object sender, AddEventArgs<Article> addEventArgs)
         {
-            if (arg2.Item != null)
+            if (addEventArgs.Item != null)
             {
-                Article.Add(arg2.Item);
+                Article.Add(addEventArgs.Item);
             }
         }
 

@@ -45,7 +45,7 @@ namespace SWManager.ViewModels.Admin
             }
         }
 
-        private void OnUserRemoved(object arg1, RemoveEventArgs<User> removeEventArgs)
+        private void OnUserRemoved(object sender, RemoveEventArgs<User> removeEventArgs)
         {
             if (removeEventArgs.Item != null)
             {
@@ -71,11 +71,11 @@ namespace SWManager.ViewModels.Admin
             }
         }
 
-        private void OnUserAdded(object arg1, AddEventArgs<User> arg2)
+        private void OnUserAdded(object sender, AddEventArgs<User> addEventArgs)
         {
-            if (arg2.Item != null)
+            if (addEventArgs.Item != null)
             {
-                User.Add(arg2.Item);
+                User.Add(addEventArgs.Item);
             }
         }
 
