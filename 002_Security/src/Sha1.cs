@@ -13,11 +13,11 @@ namespace Security
         /// <returns>System.String.</returns>
         public static string GetSha1Hash(string text)
         {
-            var sha11 = new SHA1CryptoServiceProvider();
+            var provider = new SHA1CryptoServiceProvider();
             string sha1 = null;
-            var textting = Encoding.UTF8.GetBytes(text);
-            var shaBytes = sha11.ComputeHash(textting);
-            sha11.Dispose();
+            var textBytes = Encoding.UTF8.GetBytes(text);
+            var shaBytes = provider.ComputeHash(textBytes);
+            provider.Dispose();
             foreach (var b in shaBytes)
             {
                 var hex = Convert.ToString(b, 16);

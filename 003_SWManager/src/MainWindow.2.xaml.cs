@@ -77,7 +77,7 @@ namespace SWManager
 
         public bool IsAdmin
         {
-            // The UserLevel comparison depends on the numeric order of the enum, where ADMIN and
+            // The UserLevel comparison depends on the numeric order of the enum, where Admin and
             // higher count as admin.
             get { return ConnectedUser != null && ConnectedUser.UserLevel >= UserLevel.Admin; }
         }
@@ -120,7 +120,7 @@ namespace SWManager
             ServerConnector.Instance.FeatureChanged +=
                 OnFeatureChanged;
 
-            // This runs every 500 ms on a thread-pool thread. The sum of Speed over DOWNLOADING
+            // This runs every 500 ms on a thread-pool thread. The sum of Speed over Downloading
             // entries is taken on the UI thread at ApplicationIdle priority, where the Software
             // collection changes. For example, two downloads at 300 and 200 give a DownloadSpeed
             // of 500.

@@ -124,7 +124,7 @@ namespace Common.Models
 			set
 			{
 				_Version = value;
-				OnPropertyChanged( RegVersion );
+				OnPropertyChanged( nameof( Version ) );
 			}
 		}
 
@@ -646,7 +646,7 @@ namespace Common.Models
 						State = SoftwareState.Error;
 						Progress = 0;
 						Toaster.ShowToast( new ToastContent( "Resources\\close.png",
-							$"{Name} konnte nicht Installiert werden.", @result.ToString() ) );
+							$"{Name} konnte nicht Installiert werden.", result.ToString() ) );
 						break;
 				}
 			}

@@ -17,7 +17,7 @@ namespace SWManager.ViewModels
     /// </summary>
     public class LoginViewModel : ViewModelBase
     {
-        #region Conenction
+        #region Connection
 
         private bool _LoginInProgress = false;
         public bool LoginInProgress
@@ -36,7 +36,7 @@ namespace SWManager.ViewModels
         /// Seeded once from the saved settings; editing this property does not write back until a
         /// login runs.
         /// </summary>
-        private string _Username = Settings.Instance.ConnectionSettingsViewModel.UserName;
+        private string _UserName = Settings.Instance.ConnectionSettingsViewModel.UserName;
 
         /// <summary>
         /// Reads and writes the stored connection password directly, so setting it changes the
@@ -50,10 +50,10 @@ namespace SWManager.ViewModels
 
         public string UserName
         {
-            get { return _Username; }
+            get { return _UserName; }
             set
             {
-                _Username = value;
+                _UserName = value;
                 OnPropertyChanged("UserName");
             }
         }
@@ -136,14 +136,14 @@ namespace SWManager.ViewModels
         public string Name { get; set; }
         public string LastName { get; set; }
 
-        private string _RegistrationUsername;
+        private string _RegistrationUserName;
 
         public string RegistrationUserName
         {
-            get { return _RegistrationUsername; }
+            get { return _RegistrationUserName; }
             set
             {
-                _RegistrationUsername = value;
+                _RegistrationUserName = value;
             }
         }
 

@@ -156,9 +156,9 @@ namespace SWManager.ViewModels.Admin
 
         private async void ExecuteCommitCommand(object obj)
         {
-            if (obj is PasswordBox)
+            if (obj is PasswordBox passwordBox)
             {
-                var pw = (obj as PasswordBox).Password;
+                var pw = passwordBox.Password;
                 if (!string.IsNullOrEmpty(pw))
                 {
                     EditUser.Password = Sha1.GetSha1Hash(pw);
