@@ -39,7 +39,7 @@ namespace SWManager
 			{
 				// Only User or higher counts as success. Any lower level, including AlmostUser,
 				// reports failure.
-				args.ReconnectSuccsesful = (await ResetConnection()) >= UserLevel.User;
+				args.ReconnectSuccessful = (await ResetConnection()) >= UserLevel.User;
 			};
 
 			// Every 5 s, a disconnected client is reset. The state is set to Connecting before the

@@ -8,7 +8,7 @@ namespace ClientSettings
 {
     public class ReconnectEventArgs : EventArgs
     {
-        public bool ReconnectSuccsesful { get; set; }
+        public bool ReconnectSuccessful { get; set; }
     }
 
     public class ConnectionSettingsViewModel : ViewModelBase
